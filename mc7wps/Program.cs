@@ -1,0 +1,31 @@
+using mc7webpush.Notify;
+using System;
+
+namespace mc7webpush
+{
+    /// <summary>
+    /// mc7wps: the child sender. It reads four lines from standard input (public key, private key,
+    /// subscription, payload), sends with Notifier and writes one JSON object for CmdWebPush.
+    /// </summary>
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            string publicKey = Console.ReadLine();
+            string privateKey = Console.ReadLine();
+            string subscription = Console.ReadLine();
+            string sendData = Console.ReadLine();
+            Notifier notifier = new Notifier(publicKey, privateKey);
+            bool needUnsubscribe;
+            string errorMsg;
+            bool bResult = notifier.Send(subscription, sendData, out needUnsubscribe, out errorMsg);
+            Console.WriteLine(Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                retCode = bResult ? "OK" : "ERR",
+                invalidSubscription = needUnsubscribe,
+                errorMsg = errorMsg,
+                endPoint = notifier.EndPoint
+            }));
+        }
+    }
+}
