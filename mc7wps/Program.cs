@@ -1,5 +1,7 @@
 using mc7webpush.Notify;
 using System;
+using System.IO;
+using System.Reflection;
 
 namespace mc7webpush
 {
@@ -10,6 +12,19 @@ namespace mc7webpush
     class Program
     {
         static void Main(string[] args)
+        {
+            // CmdWebPush starts this program as current directory + "\mc7wps.exe". Under Mono that
+            // path leaves this folder out of the assembly search, so the libraries beside it are
+            // loaded from the current directory.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                string path = Path.Combine(Directory.GetCurrentDirectory(), new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(path) ? Assembly.LoadFrom(path) : null;
+            };
+            Send();
+        }
+
+        static void Send()
         {
             string publicKey = Console.ReadLine();
             string privateKey = Console.ReadLine();
