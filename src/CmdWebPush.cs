@@ -1121,7 +1121,7 @@ namespace mc7webpush
                     process.StandardInput.Close();
                     // The wait gives up after 30 seconds without killing the child. Whatever
                     // output has arrived by then is returned.
-                    process.WaitForExit(WAIT_MA7WPS_SEC * 1000);
+                    if (process.WaitForExit(WAIT_MA7WPS_SEC * 1000)) process.WaitForExit();
                     process.Close();
                 }
                 catch (System.ComponentModel.Win32Exception ex)
