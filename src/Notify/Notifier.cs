@@ -10,13 +10,15 @@ namespace mc7webpush.Notify
     /// </summary>
     class Notifier
     {
-        readonly VapidAuthentication _vapid;
+        readonly string _publicKey;
+        readonly string _privateKey;
 
         public string EndPoint { get; private set; }
 
         public Notifier(string publicKey, string privateKey)
         {
-            _vapid = new VapidAuthentication(publicKey, privateKey);
+            _publicKey = publicKey;
+            _privateKey = privateKey;
         }
 
         /// <summary>
@@ -31,7 +33,7 @@ namespace mc7webpush.Notify
             {
                 PushSubscription sub = Newtonsoft.Json.JsonConvert.DeserializeObject<PushSubscription>(subscription);
                 EndPoint = sub.Endpoint;
-                PushServiceClient client = new PushServiceClient { DefaultAuthentication = _vapid };
+                PushServiceClient client = new PushServiceClient { DefaultAuthentication = new VapidAuthentication(_publicKey, _privateKey) };
                 client.RequestPushMessageDeliveryAsync(sub, new PushMessage(data)).GetAwaiter().GetResult();
                 return true;
             }
