@@ -116,10 +116,7 @@ namespace mc7webpush.Tests
             using (SqlConnection conn = new SqlConnection(Mcsp.ConnString))
             {
                 conn.Open();
-                SqlCommand cmd = new SqlCommand(sql, conn);
-                for (int i = 0; i < args.Length; i += 2)
-                    cmd.Parameters.AddWithValue((string)args[i], args[i + 1]);
-                return cmd.ExecuteScalar();
+                return Mcsp.Command(conn, sql, args).ExecuteScalar();
             }
         }
 

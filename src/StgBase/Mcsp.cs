@@ -40,7 +40,7 @@ namespace mc7webpush.StgBase
             }
         }
 
-        static SqlCommand Command(SqlConnection conn, string sql, object[] args)
+        internal static SqlCommand Command(SqlConnection conn, string sql, object[] args)
         {
             SqlCommand cmd = new SqlCommand(sql, conn);
             for (int i = 0; i < args.Length; i += 2)
