@@ -127,8 +127,8 @@ namespace mc7webpush
                     if (waitSec % WAIT_MAIL_NOTIFY_SEC == 0)
                     {
                         // The subscription and rule sets are reloaded only when their update-time
-                        // values in the global config change. Mail always reloads first, so _dsSub
-                        // is set before any later step walks its rows.
+                        // values in the global config change. Mail always reloads first; until a
+                        // reload has succeeded, the steps that walk _dsSub send nothing.
                         MakeSubAndRuleDataSet(mcsp);
                         ProcessMailNotification(mcsp);
                     }
@@ -269,7 +269,7 @@ namespace mc7webpush
                 {
                     conn.Open();
                     _mailNotifyList.Load(conn, mcsp);
-                    if (_mailNotifyList.Count == 0)
+                    if (_mailNotifyList.Count == 0 || _dsSub == null || _dsRule == null)
                         return;
                     bool needRefreshList = false;
                     // Each subscription row is a separate browser endpoint, so a user with several
@@ -495,7 +495,7 @@ namespace mc7webpush
                 {
                     conn.Open();
                     _calNotifyList.Load(conn, mcsp);
-                    if (_calNotifyList.Count == 0)
+                    if (_calNotifyList.Count == 0 || _dsSub == null || _dsRule == null)
                         return;
                     bool needRefreshList = false;
                     foreach (DataRow drSub in _dsSub.Tables[0].Rows)
@@ -658,7 +658,7 @@ namespace mc7webpush
                 {
                     conn.Open();
                     _boardNotifyList.Load(conn, mcsp);
-                    if (_boardNotifyList.Count == 0)
+                    if (_boardNotifyList.Count == 0 || _dsSub == null || _dsRule == null)
                         return;
 
                     bool needRefreshList = false;
@@ -833,7 +833,7 @@ namespace mc7webpush
                 {
                     conn.Open();
                     _apvNotifyList.Load(conn, mcsp);
-                    if (_apvNotifyList.Count == 0)
+                    if (_apvNotifyList.Count == 0 || _dsSub == null || _dsRule == null)
                         return;
 
                     bool needRefreshList = false;

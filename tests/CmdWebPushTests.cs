@@ -218,6 +218,16 @@ namespace mc7webpush.Tests
             Assert.Contains("CmdWebPush.Run:DB", log);
             Assert.Contains("Server key for web push service does not exist", log);
             Assert.Contains("Service stopped", log);
+
+            // A restart before the first reload: the pooled connection fails the reload, and the
+            // mail that a new connection loads waits for the next reload.
+            User user = _s.AddUser();
+            _s.AddMail(user, 1, DateTime.Now);
+            System.Data.SqlClient.SqlConnection.ClearAllPools();
+            using (new System.Threading.Timer(state => _s.RestartDatabase(), null, 3000, System.Threading.Timeout.Infinite))
+                _s.Pass(22);
+            Assert.Single(_s.Messages(user, 1));
+            Assert.Contains("Service stopped", _s.Log());
         }
     }
 }

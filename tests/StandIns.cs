@@ -31,6 +31,8 @@ namespace mc7webpush.Tests
         readonly List<Process> _processes = new List<Process>();
         readonly HttpClient _http = new HttpClient();
         readonly string _pushUrl;
+        readonly string[] _database;
+        readonly int _sqlPort;
         public readonly Lazy<Dictionary<string, User>> MainPass;
 
         public StandIns()
@@ -39,10 +41,11 @@ namespace mc7webpush.Tests
             while (!File.Exists(Path.Combine(root, "mc7webpush.slnx")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             string stubs = Path.Combine(root, "stubs");
-            int sqlPort = Start("dotnet", Directory.GetFiles(Path.Combine(stubs, "tds", "bin"), "tds.dll", SearchOption.AllDirectories)[0],
-                                Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"), Path.Combine(root, "src", "StgBase", "schema.sql"));
-            _pushUrl = "http://127.0.0.1:" + Start("node", Path.Combine(stubs, "node_modules", "web-push-testing", "src", "bin", "server.js")) + "/";
-            Mcsp.ConnString = "Data Source=127.0.0.1," + sqlPort + ";Initial Catalog=mc7;User ID=mc7;Password=mc7;Encrypt=false";
+            _database = new[] { Directory.GetFiles(Path.Combine(stubs, "tds", "bin"), "tds.dll", SearchOption.AllDirectories)[0],
+                                Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"), Path.Combine(root, "src", "StgBase", "schema.sql") };
+            _sqlPort = Start(FreePort(), "dotnet", _database);
+            _pushUrl = "http://127.0.0.1:" + Start(FreePort(), "node", Path.Combine(stubs, "node_modules", "web-push-testing", "src", "bin", "server.js")) + "/";
+            Mcsp.ConnString = "Data Source=127.0.0.1," + _sqlPort + ";Initial Catalog=mc7;User ID=mc7;Password=mc7;Encrypt=false";
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             SetConfig("WebPushAppServerPublicKey", PublicKey);
             SetConfig("WebPushAppServerPrivateKey", PrivateKey);
@@ -59,10 +62,12 @@ namespace mc7webpush.Tests
             return port;
         }
 
-        int Start(string program, string file, params string[] args)
+        /// <summary>
+        /// Starts the program with its file, the port, then the other arguments.
+        /// </summary>
+        int Start(int port, string program, params string[] args)
         {
-            int port = FreePort();
-            string arguments = String.Join(" ", new[] { file, port.ToString() }.Concat(args).Select(a => "\"" + a + "\""));
+            string arguments = String.Join(" ", new[] { args[0], port.ToString() }.Concat(args.Skip(1)).Select(a => "\"" + a + "\""));
             _processes.Add(Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }));
             for (int i = 0; ; i++)
             {
@@ -76,6 +81,18 @@ namespace mc7webpush.Tests
                     Thread.Sleep(200);
                 }
             }
+        }
+
+        /// <summary>
+        /// Stops the database stand-in and starts it again on its port over the same file.
+        /// </summary>
+        public void RestartDatabase()
+        {
+            Process database = _processes.Single(process => process.StartInfo.FileName == "dotnet");
+            database.Kill();
+            database.WaitForExit();
+            _processes.Remove(database);
+            Start(_sqlPort, "dotnet", _database);
         }
 
         public void Dispose()
