@@ -1119,9 +1119,10 @@ namespace mc7webpush
                     process.StandardInput.WriteLine(subscription);
                     process.StandardInput.WriteLine(sendData);
                     process.StandardInput.Close();
-                    // The wait gives up after 30 seconds without killing the child. Whatever
-                    // output has arrived by then is returned.
+                    // The wait gives up after 30 seconds and kills the child. Whatever output
+                    // has arrived by then is dropped, so no partial reply is returned.
                     if (process.WaitForExit(WAIT_MA7WPS_SEC * 1000)) process.WaitForExit();
+                    else { process.Kill(); process.WaitForExit(); recvData = ""; }
                     process.Close();
                 }
                 catch (System.ComponentModel.Win32Exception ex)
