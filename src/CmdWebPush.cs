@@ -20,7 +20,7 @@ namespace mc7webpush
         /// <summary>
         /// This limit bounds how long each mc7wps child process is waited for, in seconds.
         /// </summary>
-        const int WAIT_MA7WPS_SEC = 30;
+        const int WAIT_MC7WPS_SEC = 30;
         const int WAIT_MAIL_NOTIFY_SEC = 10;
         const int WAIT_CAL_NOTIFY_SEC = 20;
         const int WAIT_CAL_CONSTRUCT_SEC = 60;
@@ -1121,7 +1121,7 @@ namespace mc7webpush
                     process.StandardInput.Close();
                     // The wait gives up after 30 seconds and kills the child. Whatever output
                     // has arrived by then is dropped, so no partial reply is returned.
-                    if (process.WaitForExit(WAIT_MA7WPS_SEC * 1000)) process.WaitForExit();
+                    if (process.WaitForExit(WAIT_MC7WPS_SEC * 1000)) process.WaitForExit();
                     else { process.Kill(); process.WaitForExit(); recvData = ""; }
                     process.Close();
                 }
