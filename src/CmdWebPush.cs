@@ -34,7 +34,7 @@ namespace mc7webpush
         /// This count is changed only through Interlocked by the worker jobs. It rises only when a
         /// job starts running, so jobs still waiting in the pool are not counted.
         /// </summary>
-        static int _jobCountQueued = 0;
+        static int _jobCountRunning = 0;
         MailNotifyList _mailNotifyList = new MailNotifyList();
         CalNotifyList _calNotifyList = new CalNotifyList();
         BoardNotifyList _boardNotifyList = new BoardNotifyList();
@@ -189,9 +189,9 @@ namespace mc7webpush
 
             log.Info("Wait for completing work threads");
             ElapedTime elapsed = new ElapedTime();
-            // On shutdown, wait at most about 8 seconds for queued send jobs. Jobs that are still
-            // running are left unfinished.
-            while (_jobCountQueued > 0)
+            // On shutdown, wait at most about 8 seconds for running send jobs. Jobs that are still
+            // running after that are left unfinished.
+            while (_jobCountRunning > 0)
             {
                 Thread.Sleep(1000);
                 // This reads the Seconds component, not TotalSeconds, so the limit holds only
@@ -374,7 +374,7 @@ namespace mc7webpush
 
         void SendMailNotification(object paramObj)
         {
-            int jobCount = Interlocked.Increment(ref _jobCountQueued);
+            int jobCount = Interlocked.Increment(ref _jobCountRunning);
             ILog log = LogManager.GetLogger(GetType());
             ElapedTime elapsed = new ElapedTime();
             WebPushMailParam param = (WebPushMailParam)paramObj;
@@ -414,7 +414,7 @@ namespace mc7webpush
                 DeleteSubscription(param.ID, param.Email);
             }
 
-            Interlocked.Decrement(ref _jobCountQueued);
+            Interlocked.Decrement(ref _jobCountRunning);
         }
 
         class WebPushMailParam
@@ -441,7 +441,7 @@ namespace mc7webpush
 
         void SendMailNotificationByProcess(object paramObj)
         {
-            int jobCount = Interlocked.Increment(ref _jobCountQueued);
+            int jobCount = Interlocked.Increment(ref _jobCountRunning);
             ILog log = LogManager.GetLogger(GetType());
             ElapedTime elapsed = new ElapedTime();
             WebPushMailParam param = (WebPushMailParam)paramObj;
@@ -483,7 +483,7 @@ namespace mc7webpush
                                         jobCount, msecElapsed, param.Email, param.MailCount, param.MsgId, param.MailFrom, param.Subject));
             }
 
-            Interlocked.Decrement(ref _jobCountQueued);
+            Interlocked.Decrement(ref _jobCountRunning);
         }
 
         void ProcessCalendarNotification(Mcsp mcsp)
@@ -553,7 +553,7 @@ namespace mc7webpush
 
         void SendAppNotification(object paramObj)
         {
-            int jobCount = Interlocked.Increment(ref _jobCountQueued);
+            int jobCount = Interlocked.Increment(ref _jobCountRunning);
             ILog log = LogManager.GetLogger(GetType());
             ElapedTime elapsed = new ElapedTime();
             WebPushAppParam param = (WebPushAppParam)paramObj;
@@ -587,7 +587,7 @@ namespace mc7webpush
                 DeleteSubscription(param.ID, param.Email);
             }
 
-            Interlocked.Decrement(ref _jobCountQueued);
+            Interlocked.Decrement(ref _jobCountRunning);
         }
 
         class WebPushAppParam
@@ -610,7 +610,7 @@ namespace mc7webpush
 
         void SendAppNotificationByProcess(object paramObj)
         {
-            int jobCount = Interlocked.Increment(ref _jobCountQueued);
+            int jobCount = Interlocked.Increment(ref _jobCountRunning);
             ILog log = LogManager.GetLogger(GetType());
             ElapedTime elapsed = new ElapedTime();
             WebPushAppParam param = (WebPushAppParam)paramObj;
@@ -646,7 +646,7 @@ namespace mc7webpush
                                         jobCount, msecElapsed, param.Email, param.ItemID, param.CalendarName, param.Subject));
             }
 
-            Interlocked.Decrement(ref _jobCountQueued);
+            Interlocked.Decrement(ref _jobCountRunning);
         }
 
         void ProcessBoardNotification(Mcsp mcsp)
@@ -715,7 +715,7 @@ namespace mc7webpush
 
         void SendBoardNotification(object paramObj)
         {
-            int jobCount = Interlocked.Increment(ref _jobCountQueued);
+            int jobCount = Interlocked.Increment(ref _jobCountRunning);
             ILog log = LogManager.GetLogger(GetType());
             ElapedTime elapsed = new ElapedTime();
             WebPushBoardParam param = (WebPushBoardParam)paramObj;
@@ -753,7 +753,7 @@ namespace mc7webpush
                 DeleteSubscription(param.ID, param.Email);
             }
 
-            Interlocked.Decrement(ref _jobCountQueued);
+            Interlocked.Decrement(ref _jobCountRunning);
         }
 
         class WebPushBoardParam
@@ -781,7 +781,7 @@ namespace mc7webpush
 
         void SendBoardNotificationByProcess(object paramObj)
         {
-            int jobCount = Interlocked.Increment(ref _jobCountQueued);
+            int jobCount = Interlocked.Increment(ref _jobCountRunning);
             ILog log = LogManager.GetLogger(GetType());
             ElapedTime elapsed = new ElapedTime();
             WebPushBoardParam param = (WebPushBoardParam)paramObj;
@@ -821,7 +821,7 @@ namespace mc7webpush
                                         jobCount, msecElapsed, param.Email, param.ArticleID, notifyType, param.BoardName, param.Author, param.Subject));
             }
 
-            Interlocked.Decrement(ref _jobCountQueued);
+            Interlocked.Decrement(ref _jobCountRunning);
         }
 
         void ProcessApvNotification(Mcsp mcsp)
@@ -892,7 +892,7 @@ namespace mc7webpush
 
         void SendApvNotification(object paramObj)
         {
-            int jobCount = Interlocked.Increment(ref _jobCountQueued);
+            int jobCount = Interlocked.Increment(ref _jobCountRunning);
             ILog log = LogManager.GetLogger(GetType());
             ElapedTime elapsed = new ElapedTime();
             WebPushApvParam param = (WebPushApvParam)paramObj;
@@ -931,7 +931,7 @@ namespace mc7webpush
                 DeleteSubscription(param.ID, param.Email);
             }
 
-            Interlocked.Decrement(ref _jobCountQueued);
+            Interlocked.Decrement(ref _jobCountRunning);
         }
 
         class WebPushApvParam
@@ -962,7 +962,7 @@ namespace mc7webpush
 
         void SendApvNotificationByProcess(object paramObj)
         {
-            int jobCount = Interlocked.Increment(ref _jobCountQueued);
+            int jobCount = Interlocked.Increment(ref _jobCountRunning);
             ILog log = LogManager.GetLogger(GetType());
             ElapedTime elapsed = new ElapedTime();
             WebPushApvParam param = (WebPushApvParam)paramObj;
@@ -1003,7 +1003,7 @@ namespace mc7webpush
                                         jobCount, msecElapsed, param.Email, param.DocumentID, notifyType, param.Drafter, param.Subject));
             }
 
-            Interlocked.Decrement(ref _jobCountQueued);
+            Interlocked.Decrement(ref _jobCountRunning);
         }
 
         bool CheckValidLicense()
