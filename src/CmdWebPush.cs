@@ -389,11 +389,9 @@ namespace mc7webpush
             });
             bool needUnsubscribe;
             string errorMsg;
-            bool bResult;
             {
                 Notifier notifier = new Notifier(_appServerPublicKey, _appServerPrivateKey);
-                bResult = notifier.Send(param.Subscription, sendData, out needUnsubscribe, out errorMsg);
-                if (bResult)
+                if (notifier.Send(param.Subscription, sendData, out needUnsubscribe, out errorMsg))
                 {
                     int msecElapsed = (int)elapsed.GetTotalElapsed().TotalMilliseconds;
                     log.Info(String.Format("({0},{1}ms) Send notification to {2}, msg count={3}, msg id={4}, from={5}, subject={6}, end point={7}",
