@@ -31,7 +31,6 @@ namespace mc7webpush.Tests
         readonly List<Process> _processes = new List<Process>();
         readonly HttpClient _http = new HttpClient();
         readonly string _pushUrl;
-        readonly string[] _database;
         readonly int _sqlPort;
         public readonly Lazy<Dictionary<string, User>> MainPass;
 
@@ -41,10 +40,9 @@ namespace mc7webpush.Tests
             while (!File.Exists(Path.Combine(root, "mc7webpush.slnx")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             string stubs = Path.Combine(root, "stubs");
-            _database = new[] { Directory.GetFiles(Path.Combine(stubs, "tds", "bin"), "tds.dll", SearchOption.AllDirectories)[0],
-                                Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"), Path.Combine(root, "src", "StgBase", "schema.sql") };
-            _sqlPort = Start(FreePort(), "dotnet", _database);
-            _pushUrl = "http://127.0.0.1:" + Start(FreePort(), "node", Path.Combine(stubs, "node_modules", "web-push-testing", "src", "bin", "server.js")) + "/";
+            _sqlPort = Start("dotnet", Directory.GetFiles(Path.Combine(stubs, "tds", "bin"), "tds.dll", SearchOption.AllDirectories)[0],
+                             Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"), Path.Combine(root, "src", "StgBase", "schema.sql"));
+            _pushUrl = "http://127.0.0.1:" + Start("node", Path.Combine(stubs, "node_modules", "web-push-testing", "src", "bin", "server.js")) + "/";
             Mcsp.ConnString = "Data Source=127.0.0.1," + _sqlPort + ";Initial Catalog=mc7;User ID=mc7;Password=mc7;Encrypt=false";
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             SetConfig("WebPushAppServerPublicKey", PublicKey);
@@ -62,13 +60,19 @@ namespace mc7webpush.Tests
             return port;
         }
 
-        /// <summary>
-        /// Starts the program with its file, the port, then the other arguments.
-        /// </summary>
-        int Start(int port, string program, params string[] args)
+        int Start(string program, string file, params string[] args)
         {
-            string arguments = String.Join(" ", new[] { args[0], port.ToString() }.Concat(args.Skip(1)).Select(a => "\"" + a + "\""));
-            _processes.Add(Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }));
+            int port = FreePort();
+            string arguments = String.Join(" ", new[] { file, port.ToString() }.Concat(args).Select(a => "\"" + a + "\""));
+            return Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }, port);
+        }
+
+        /// <summary>
+        /// Starts the process and waits until it listens on port.
+        /// </summary>
+        int Start(ProcessStartInfo startInfo, int port)
+        {
+            _processes.Add(Process.Start(startInfo));
             for (int i = 0; ; i++)
             {
                 try
@@ -92,7 +96,7 @@ namespace mc7webpush.Tests
             database.Kill();
             database.WaitForExit();
             _processes.Remove(database);
-            Start(_sqlPort, "dotnet", _database);
+            Start(database.StartInfo, _sqlPort);
         }
 
         public void Dispose()
